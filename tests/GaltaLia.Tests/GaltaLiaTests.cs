@@ -79,6 +79,7 @@ public class GaltaLiaTests : IDisposable
         Assert.Equal(sysPath, prop);
 
         Assert.Equal(-1, esm.GetExchangeSGProp("Third Storage Group", "", "LogFolderPath", ref prop));
+        Assert.Equal(-1, esm.GetExchangeSGProp("EX01", "\"" + FirstSG + "\" -Server ", "LogFolderPath", ref prop));
         Assert.Equal(-1, esm.GetExchangeSGPaths("Third Storage Group", ref logPath, ref sysPath));
         Assert.Null(prop);
         Assert.Null(logPath);
@@ -90,7 +91,8 @@ public class GaltaLiaTests : IDisposable
     {
         Assert.Equal(new[] { FirstSG, "Second Storage Group" }, esm.GetExchangeStorageGroups(" | where {$_.RecoveryOnly -eq 0} ", "Name"));
         Assert.Equal(new[] { "Recovery Storage Group" }, esm.GetExchangeRSGs("Name"));
-        string[] sgs = new string[3], isRSG = new string[3];
+        Assert.ThrowsAny<Exception>(() => esm.GetExchangeStorageGroups(" | where {$_.Name -eq 'Sales'}", "Name"));
+        string[] sgs = new string[0], isRSG = null;
         Assert.Equal(3u, esm.GetStorageGroups(ref sgs, ref isRSG));
         Assert.Equal(new[] { FirstSG, "Second Storage Group", "Recovery Storage Group" }, sgs);
         Assert.Equal(new[] { "False", "False", "True" }, isRSG);
@@ -100,7 +102,8 @@ public class GaltaLiaTests : IDisposable
     public void ListingDatabases()
     {
         Assert.Equal(new[] { "Mailbox Database", "Sales" }, esm.GetMailboxDatabases(FirstSG, "-Server EX01", "Name"));
-        Assert.Equal(new[] { "Public Folder Database" }, esm.GetPublicFolders("Second Storage Group", "", "Name"));
+        Assert.ThrowsAny<Exception>(() => esm.GetMailboxDatabases(FirstSG, "-Server EX01 | where {$_.Name -eq Sales}", "Name"));
+        Assert.Equal(new[] { "Public Folder Database" }, esm.GetPublicFolders("Second Storage Group", "-Status", "Name"));
         Assert.Null(esm.GetPublicFolders(FirstSG, "", "Name"));
     }
 

@@ -8,6 +8,7 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Collections.ObjectModel;
 using System.Collections;
+using System.Text.RegularExpressions;
 
 namespace SE_ESM_ServicedCOM
 {
@@ -94,6 +95,17 @@ namespace SE_ESM_ServicedCOM
             if (value == null) { return value; }
             return value.Replace("`", "``").Replace("\"", "`\"").Replace("\u201C", "`\u201C")
                         .Replace("\u201D", "`\u201D").Replace("\u201E", "`\u201E").Replace("$", "`$");
+        }
+
+        private static string QuoteArguments(string value)
+        {
+            if (value == null) { return value; }
+            string args = "";
+            foreach (string arg in value.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+            {
+                args += Regex.IsMatch(arg, "^-[A-Za-z]+$") ? " " + arg : " \"" + EscapeQuoted(arg) + "\"";
+            }
+            return args;
         }
 
         public virtual int IsExchangeV8Installed()
@@ -188,7 +200,7 @@ namespace SE_ESM_ServicedCOM
 
             string quote = "\"";
             retVariable = ExecuteMonadCmdlet(ESG.getSG,
-                                                ESG.paramID + sgSwitch + quote + EscapeQuoted(exSGName) + quote,
+                                                ESG.paramID + quote + EscapeQuoted(sgSwitch) + EscapeQuoted(exSGName) + quote,
                                                 sgPropName);
             sgProp = retVariable;
 
@@ -256,7 +268,7 @@ namespace SE_ESM_ServicedCOM
         public virtual string[] GetExchangeStorageGroups(string sgParam, string sgProp)
         {
 
-            return ExecuteMonadCmdletEx(ESG.getSG + sgParam,
+            return ExecuteMonadCmdletEx(ESG.getSG + (sgParam == ESG.filterNoRSG || sgParam == ESG.filterRSGOnly ? sgParam : QuoteArguments(sgParam)),
                                           ESG.param,
                                           sgProp);
 
@@ -273,7 +285,7 @@ namespace SE_ESM_ServicedCOM
         {
 
             return ExecuteMonadCmdletEx(MBDB.getMBDB,
-                                          MBDB.paramSG + "\"" + EscapeQuoted(sgName) + "\" " + mbdbSwitch,
+                                          MBDB.paramSG + "\"" + EscapeQuoted(sgName) + "\" " + QuoteArguments(mbdbSwitch),
                                           mbdbProp);
 
         }
@@ -281,7 +293,7 @@ namespace SE_ESM_ServicedCOM
         {
 
             return ExecuteMonadCmdletEx(MBDB.getPUBFOLDER,
-                                          MBDB.paramSG + "\"" + EscapeQuoted(sgName) + "\" " + mbdbSwitch,
+                                          MBDB.paramSG + "\"" + EscapeQuoted(sgName) + "\" " + QuoteArguments(mbdbSwitch),
                                           mbdbProp);
 
         }
@@ -484,6 +496,8 @@ namespace SE_ESM_ServicedCOM
             Collection<PSObject> psObj = pipeLn.Invoke();
 
             int iCount = psObj.Count;
+            sgs = new string[iCount];
+            isRSG = new string[iCount];
 
             i = 0;
             foreach (PSObject item in psObj)
