@@ -32,7 +32,7 @@ namespace SE_ESM_ServicedCOM
         uint GetStorageGroups(ref string[] sgs, ref string[] isRSG);
         string[] GetPublicFolders(string sgName, string mbdbSwitch, string mbdbProp);
         int GetPublicFolderDatabaseStatus(string exSGName, string exPubFolderName, ref string isMounted);
-        int GetPublicFolderDatabasePath(string exSGName, string exPubFolderName, ref string exMailboxDbPath);
+        int GetPublicFolderDatabasePath(string exSGName, string exPubFolderName, ref string exPubFolderDbPath);
         string GetComputerNameW();
         string DoSomething();
     }
@@ -349,7 +349,7 @@ namespace SE_ESM_ServicedCOM
 
             return rc;
         }
-        public virtual int GetPublicFolderDatabaseStatus(string exSGName, string exPubfolderName, ref string isMounted)
+        public virtual int GetPublicFolderDatabaseStatus(string exSGName, string exPubFolderName, ref string isMounted)
         {
             int rc;
             string retVariable;
@@ -357,7 +357,7 @@ namespace SE_ESM_ServicedCOM
             isMounted = null;
 
             string quote = "\"";
-            string param = quote + EscapeQuoted(exSGName) + "\\" + EscapeQuoted(exPubfolderName) + quote;
+            string param = quote + EscapeQuoted(exSGName) + "\\" + EscapeQuoted(exPubFolderName) + quote;
             retVariable = ExecuteMonadCmdlet(MBDB.getPUBFOLDER,
                                                 MBDB.paramID + param + MBDB.paramStatus,
                                                 MBDB.mbdbMounted);
@@ -374,19 +374,19 @@ namespace SE_ESM_ServicedCOM
 
             return rc;
         }
-        public virtual int GetPublicFolderDatabasePath(string exSGName, string exPubgolderName, ref string exPubfolderDbPath)
+        public virtual int GetPublicFolderDatabasePath(string exSGName, string exPubFolderName, ref string exPubFolderDbPath)
         {
             int rc;
             string retVariable;
 
-            exPubfolderDbPath = null;
+            exPubFolderDbPath = null;
 
             string quote = "\"";
-            string param = quote + EscapeQuoted(exSGName) + "\\" + EscapeQuoted(exPubgolderName) + quote;
+            string param = quote + EscapeQuoted(exSGName) + "\\" + EscapeQuoted(exPubFolderName) + quote;
             retVariable = ExecuteMonadCmdlet(MBDB.getPUBFOLDER,
                                                MBDB.paramID + param + MBDB.paramStatus,
                                                MBDB.edbFilePath);
-            exPubfolderDbPath = retVariable;
+            exPubFolderDbPath = retVariable;
 
             if (retVariable != null)
             {
