@@ -226,7 +226,6 @@ namespace SE_ESM_ServicedCOM
             sgLogPath = ExecuteMonadCmdlet(ESG.getSG,
                                                 ESG.paramID + quote + EscapeQuoted(exSGName) + quote,
                                                 ESG.sgLogPath);
-            quote = "\"";
             sgSysPath = ExecuteMonadCmdlet(ESG.getSG,
                                                 ESG.paramID + quote + EscapeQuoted(exSGName) + quote,
                                                 ESG.sgSysPath);
@@ -409,7 +408,7 @@ namespace SE_ESM_ServicedCOM
             string quote = "\"";
             string param = quote + EscapeQuoted(exSGName) + "\\" + EscapeQuoted(exMBDBName) + quote; 
 
-            retVariable = ExecuteMonadCmdlet(MBDB.mountMBDB,
+            ExecuteMonadCmdlet(MBDB.mountMBDB,
                                                MBDB.paramID + param,
                                                "");
 
@@ -437,7 +436,7 @@ namespace SE_ESM_ServicedCOM
             string param = quote + EscapeQuoted(exSGName) + "\\" + EscapeQuoted(exMBDBName) + quote;
             
             //dismount database
-            retVariable = ExecuteMonadCmdlet(MBDB.dismountMBDB,
+            ExecuteMonadCmdlet(MBDB.dismountMBDB,
                                                MBDB.paramID + param,
                                                "");
             retVariable = ExecuteMonadCmdlet(MBDB.getMBDB,
@@ -487,7 +486,6 @@ namespace SE_ESM_ServicedCOM
             PSSnapInException warning = null;
             RunspaceConfiguration rsConfig = RunspaceConfiguration.Create();
 
-            warning = null;
             rsConfig.AddPSSnapIn(e12MshAdmin, out warning);
             Runspace rSpace = RunspaceFactory.CreateRunspace(rsConfig);
             rSpace.Open();
@@ -514,8 +512,6 @@ namespace SE_ESM_ServicedCOM
 
         private string ExecuteMonadCmdlet(string cmdlet, string param, string prop)
         {
-            #region working
-            PSSnapInInfo snapInInfo = null;
             Runspace runspace = null;
             PSSnapInException warning = null;
             Pipeline pipeline = null;
@@ -523,22 +519,18 @@ namespace SE_ESM_ServicedCOM
 
             IEnumerator myEnum = null;
             PSObject PsObj = null;
-            Exception ex = null;
             string retVal = null;
 
             try
             {
                 RunspaceConfiguration rsConfig = RunspaceConfiguration.Create();
 
-                warning = null;
-               snapInInfo = rsConfig.AddPSSnapIn(e12MshAdmin, out warning);
+                rsConfig.AddPSSnapIn(e12MshAdmin, out warning);
                 runspace = RunspaceFactory.CreateRunspace(rsConfig);
                 runspace.Open();
 
                 pipeline = runspace.CreatePipeline(cmdlet + param);
                 retObj = pipeline.Invoke();
-
-                int nCount = retObj.Count;
 
                 myEnum = retObj.GetEnumerator();
                 while (myEnum.MoveNext())
@@ -551,18 +543,15 @@ namespace SE_ESM_ServicedCOM
             }
             catch (Exception e)
             {
-                ex = e;
-                ex.Source = this.ToString() + ".ExecuteMonadCmdlet";
-                throw ex;
+                e.Source = this.ToString() + ".ExecuteMonadCmdlet";
+                throw e;
             }
             
             return retVal;
-            # endregion working
         }
         private string[] ExecuteMonadCmdletEx(string cmdlet, string param, string prop)
         {
 
-            PSSnapInInfo snapInInfo = null;
             Runspace runspace = null;
             PSSnapInException warning = null;
             Pipeline pipeline = null;
@@ -574,15 +563,13 @@ namespace SE_ESM_ServicedCOM
             IEnumerator myEnum = null;
             PSObject PsObj = null;
             string[] aVal = null;
-            Exception ex = null;
             string[] r = null;
 
             try
             {
                 RunspaceConfiguration rsConfig = RunspaceConfiguration.Create();
 
-                warning = null;
-                snapInInfo = rsConfig.AddPSSnapIn(e12MshAdmin, out warning);
+                rsConfig.AddPSSnapIn(e12MshAdmin, out warning);
                 runspace = RunspaceFactory.CreateRunspace(rsConfig);
                 runspace.Open();
 
@@ -611,9 +598,8 @@ namespace SE_ESM_ServicedCOM
             }
             catch (Exception e)
             {
-                ex = e;
-                ex.Source = this.ToString() + ".ExecuteMonadCmdletEx";
-                throw ex;
+                e.Source = this.ToString() + ".ExecuteMonadCmdletEx";
+                throw e;
             }
             
             return r;
